@@ -13,7 +13,7 @@ using Mono.Data.Sqlite;
 
 namespace KBpCertaServer
 {
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, IncludeExceptionDetailInFaults = true)]
     public class KBpCertaService : IKBpCertaWCF
     {
         static readonly SqliteConnection Db = Open();
