@@ -87,9 +87,10 @@ namespace KBpCertaBD
 
         /// <summary>
         /// The FaultException handler must stay ahead of the CommunicationException one, because a
-        /// fault derives from it. Placed after, a service-side error would trigger a reconnect and
-        /// a second apply. TimeoutException is not a CommunicationException, so those two can be in
-        /// either order. The retry runs outside the try, so a second failure propagates unwrapped.
+        /// fault derives from it. Placed after, a service-side error would trigger a reconnect.
+        /// TimeoutException is not a CommunicationException, so those two can be in either order.
+        /// A timeout or dropped connection rebuilds the session but does not send the delta again,
+        /// because the server may already have applied it; the caller gets the inactivity message.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -111,22 +112,12 @@ namespace KBpCertaBD
             catch (TimeoutException ex)
             {
                 InicializaServer();                
-                object AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (AS_ApplyUpdates == null)
-                {
-                    return System.DBNull.Value;
-                }
-                return AS_ApplyUpdates;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (CommunicationException ex)
             {
                 InicializaServer();
-                object AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (AS_ApplyUpdates == null)
-                {
-                    return System.DBNull.Value;
-                }
-                return AS_ApplyUpdates;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception e)
             {
@@ -562,8 +553,7 @@ namespace KBpCertaBD
             try
             {
                 objData = (object[])pDataIN;
-                // objData is overwritten by the out value. This is why the retries cast pDataIN
-                // again to resend the original input.
+                // objData is overwritten by the out value.
                 rc = com.EjecutarSQL(objData, out objData, out pStError);
                 pDataOUT = objData;
                 return rc;
@@ -572,23 +562,17 @@ namespace KBpCertaBD
             {
                 throw new COMException(fe.Message);
             }
-            catch (CommunicationException)
+            catch (CommunicationException ce)
             {
-                // After a reconnect the statement is sent again. The first attempt may already
+                // The session is rebuilt, but the statement is not sent again: it may already
                 // have run on the server before the connection was lost.
                 InicializaServer();
-                object[] ObjDatAux = (object[])pDataIN;
-                int RcAux = com.EjecutarSQL(ObjDatAux, out ObjDatAux, out pStError);
-                pDataOUT = ObjDatAux;
-                return RcAux;
+                throw new COMException(ce.GetType().FullName + "  " + Message);
             }
-            catch (TimeoutException)
+            catch (TimeoutException toe)
             {
                 InicializaServer();
-                object[] ObjDatAux = (object[])pDataIN;
-                int RcAux = com.EjecutarSQL(ObjDatAux, out ObjDatAux, out pStError);
-                pDataOUT = ObjDatAux;
-                return RcAux;
+                throw new COMException(toe.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {

@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
 using KBpCertaBD;
 using Xunit;
 
@@ -64,6 +67,26 @@ namespace KBpCertaBD.Tests
                 Console.SetOut(console);
             }
             return log.ToString();
+        }
+
+        // Another client keeps the server busy for a few seconds and kb's channel waits 300 ms, so
+        // kb's call times out before the server gets to it; the server still runs it afterwards.
+        void TimesOutWhileTheServerIsBusy(Action call)
+        {
+            KBpCerta other = new KBpCerta();
+            other.Set_Appserver("localhost", port.ToString());
+            object rows;
+            string error;
+            other.ProgramLogin(new object[] { "luis", "" }, out rows, out error);
+            Task busy = Task.Run(() => other.EjecutarSQL(new object[] {
+                "WITH RECURSIVE c(x) AS (SELECT 1 UNION ALL SELECT x + 1 FROM c WHERE x < 5000000) SELECT count(*) FROM c" },
+                out rows, out error));
+            Thread.Sleep(300);
+            IContextChannel channel = (IContextChannel)typeof(KBpCerta).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kb);
+            channel.OperationTimeout = TimeSpan.FromMilliseconds(300);
+            Assert.Throws<COMException>(call);
+            busy.Wait();
+            other.Dispose();
         }
 
         int Sql(out object rows, out string error, params object[] input)
@@ -148,6 +171,10 @@ namespace KBpCertaBD.Tests
 
             Assert.Equal(1, Sql(out rows, out error, "SELEC 1"));
             Assert.Contains("syntax error", error);
+
+            TimesOutWhileTheServerIsBusy(() => Sql(out rows, out error, "INSERT INTO sql_rows VALUES (3, 'tres')"));
+            Sql(out rows, out error, "SELECT count(*) FROM sql_rows WHERE id = 3");
+            Assert.Equal(new object[] { "1" }, rows);
         }
 
         [Fact]
@@ -186,6 +213,9 @@ namespace KBpCertaBD.Tests
             kb.AS_Execute("write_rows", "UPDATE write_rows SET name = 'DOS' WHERE id = ?", ref parameters, ref ownerData);
             parameters = new object[0];
             Assert.Equal("1\tuno\n2\tDOS", kb.AS_GetRecords("write_rows", -1, out recsOut, 0, "", ref parameters, ref ownerData));
+
+            TimesOutWhileTheServerIsBusy(() => kb.AS_ApplyUpdates("write_rows", "4\tcuatro", -1, out errorCount, ref ownerData));
+            Assert.Equal("4\tcuatro", kb.AS_GetRecords("write_rows", -1, out recsOut, 0, "SELECT * FROM write_rows WHERE id = 4", ref parameters, ref ownerData));
         }
 
         [Fact]
