@@ -15,7 +15,7 @@ namespace KBpCertaBD
     [ComVisible(true)]
     public interface IKBpCerta
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -46,7 +46,7 @@ namespace KBpCertaBD
         /// These are the values last passed to Set_Appserver, kept so a reconnect can build an
         /// identical channel.
         /// </summary>
-        string g_valueA,g_valueB;
+        string g_host,g_port;
         /// <summary>
         /// This user-facing text is shown instead of the exception message when a call times out or
         /// drops and is not retried.
@@ -64,7 +64,7 @@ namespace KBpCertaBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA,g_valueB);
+            Set_Appserver(g_host,g_port);
             if (ProgramLogin(g_data_in,out g_data_out,out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -75,11 +75,11 @@ namespace KBpCertaBD
         /// This replaces the channel reference every time it is called. Every later call, and any
         /// reconnect, uses the channel created here.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            ServiceWrapper<IKBpCertaWCF> service = new ServiceWrapper<IKBpCertaWCF>(valueA, valueB);
+            g_host = host;
+            g_port = port;
+            ServiceWrapper<IKBpCertaWCF> service = new ServiceWrapper<IKBpCertaWCF>(host, port);
             com = service.Channel;
         }
 
