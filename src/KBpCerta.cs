@@ -96,14 +96,14 @@ namespace KBpCertaBD
         {
             try
             {
-                 object AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
+                 object result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
                  // A null result is returned as DBNull so the COM caller gets a variant it can
                  // test, rather than an empty reference.
-                 if (AS_ApplyUpdates == null)
+                 if (result == null)
                  {
                      return System.DBNull.Value;
                  }
-                 return AS_ApplyUpdates;
+                 return result;
             }
             catch (System.ServiceModel.FaultException fe)
             {
@@ -155,11 +155,11 @@ namespace KBpCertaBD
             }
             try
             {
-                object AS_GetRecords = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objPar, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objPar, ref OwnerData);
                 // The caller's Params is always reset to an empty string. Values the service
                 // returns through objPar are not copied back.
                 Params = "";
-                return AS_GetRecords;
+                return result;
             }
             catch (System.ServiceModel.FaultException fe)
             {
@@ -168,16 +168,16 @@ namespace KBpCertaBD
             catch (TimeoutException)
             {
                 InicializaServer();
-                object AS_GetRecords = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objPar, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objPar, ref OwnerData);
                 Params = "";
-                return AS_GetRecords;
+                return result;
             }
             catch (CommunicationException)
             {
                 InicializaServer();
-                object AS_GetRecords = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objPar, ref OwnerData);
+                object result = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref objPar, ref OwnerData);
                 Params = "";
-                return AS_GetRecords;
+                return result;
             }
             catch (Exception e)
             {
@@ -344,9 +344,9 @@ namespace KBpCertaBD
                 g_data_in = p_data_in;
                 object[] objIN = (object[])p_data_in;
                 object[] objOUT;
-                int ProgramLogin = com.ProgramLogin(objIN, out objOUT, out p_txtError);
+                int rc = com.ProgramLogin(objIN, out objOUT, out p_txtError);
                 p_data_out = objOUT;
-                return ProgramLogin;
+                return rc;
             }
             catch (System.ServiceModel.FaultException fe)
             {
@@ -389,9 +389,9 @@ namespace KBpCertaBD
             try
             {
                 object[] objOUT;
-                int Generic = com.Generic(objIN, out objOUT);
+                int rc = com.Generic(objIN, out objOUT);
                 pDataOUT = objOUT;
-                return Generic;
+                return rc;
             }
             catch (System.ServiceModel.FaultException fe)
             {
@@ -419,8 +419,7 @@ namespace KBpCertaBD
         {
             try
             {
-                DateTime BuscarFechaServidor = com.BuscarFechaServidor();
-                return BuscarFechaServidor;
+                return com.BuscarFechaServidor();
             }
             catch (System.ServiceModel.FaultException fe)
             {
@@ -496,8 +495,7 @@ namespace KBpCertaBD
             try
             {
                 object[] objIN = (object[])pDataIN;
-                int GenerarRMT = com.GenerarRMT(objIN);
-                return GenerarRMT;
+                return com.GenerarRMT(objIN);
             }
             catch (System.ServiceModel.FaultException fe)
             {
