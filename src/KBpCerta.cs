@@ -142,9 +142,7 @@ namespace KBpCertaBD
                 Params = "";
             }
             object[] objPar;
-            // The DBNull test is already covered by the array test, because DBNull is not an
-            // object[].
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
             {
                 objPar = (object[])Params;
             }
